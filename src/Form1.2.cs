@@ -10,81 +10,6 @@ namespace _1000系列主机设置软件
 {
     public partial class Form1 : Form
     {
-        private TextBox tBWatSta;
-        private TextBox tBBuzSta;
-        private TextBox tBNetSta;
-        private TextBox tBPwrSta;
-        private TextBox tBSoftVer;
-        private TextBox tBSerNum;
-        private Button btnSetSerNum;
-        private TextBox tBGpsLat;
-        private TextBox tBGpsLon;
-        private TextBox tBGpsSta;
-        private TextBox tBGsmSock;
-        private TextBox tBGsmNetSta;
-        private TextBox tBGsmCsq;
-        private TextBox tBGsmOnOff;
-        private TextBox tBLitSta;
-        private Label lbDI3;
-        private Label lbDI4;
-        private Label lbDI1;
-        private Label lbDI2;
-        private TextBox tBHumi2;
-        private TextBox tBTemp2;
-        private TextBox tBHumi3;
-        private TextBox tBTemp3;
-        private Label lbDI7;
-        private Label lbDI8;
-        private Label lbDI5;
-        private Label lbDI6;
-        private Label lbDO7;
-        private Label lbDO8;
-        private Label lbDO5;
-        private Label lbDO6;
-        private Label lbDO3;
-        private Label lbDO4;
-        private Label lbDO1;
-        private Label lbDO2;
-        private TextBox tBGprs1Port;
-        private TextBox tBGprs1IP;
-        private TextBox tBLocalPort;
-        private TextBox tBLocalIP;
-        private TextBox tBServerPort;
-        private TextBox tBServerIP;
-        private TextBox tBMac;
-        private TextBox tBDNS;
-        private TextBox tBGateWay;
-        private TextBox tBSubnet;
-        private Button btnSetNetPara;
-        private RadioButton rBtnC8;
-        private RadioButton rBtnO8;
-        private RadioButton rBtnC7;
-        private RadioButton rBtnO7;
-        private RadioButton rBtnC6;
-        private RadioButton rBtnO6;
-        private RadioButton rBtnC5;
-        private RadioButton rBtnO5;
-        private RadioButton rBtnC4;
-        private RadioButton rBtnO4;
-        private RadioButton rBtnC3;
-        private RadioButton rBtnO3;
-        private RadioButton rBtnC2;
-        private RadioButton rBtnO2;
-        private RadioButton rBtnC1;
-        private RadioButton rBtnO1;
-        private Button btnSetTime;
-        private TextBox tBTime;
-        private TextBox tBKeySta;
-        private Button btnSetLocat;
-        private TextBox tBLon;
-        private TextBox tBLat;
-        private ComboBox cBLatD;
-        private TextBox tBGprs2Port;
-        private TextBox tBGprs2IP;
-        private TextBox tBHumi1;
-        private TextBox tBTemp1;
-   
-        byte DeviceAddr = 0;
         /// <summary>
         /// Parses the 80-byte status reply. The payload starts at data[3] and every field sits at a
         /// fixed offset, so other payload lengths are ignored and the display keeps its old values.
@@ -513,11 +438,6 @@ namespace _1000系列主机设置软件
             }
         }
         /// <summary>
-        /// This flag is set after a request goes out and cleared when a reply of the expected
-        /// length arrives. Each Send/Recv pair below follows the same pattern.
-        /// </summary>
-        bool ReadSoftVerReg = false;
-        /// <summary>
         /// Every read request is 8 bytes: address, function code, two zero bytes, a 16-bit
         /// requested length, then the CRC.
         /// </summary>
@@ -561,7 +481,6 @@ namespace _1000系列主机设置软件
                 SendReadSerNum();
             }
         }
-        bool ReadSerNumReg = false;
         private void SendReadSerNum()
         {
             byte[] buf = new byte[8];
@@ -599,7 +518,6 @@ namespace _1000系列主机设置软件
                 SendReadLocatReg();
             }
         }
-        bool ReadLocatReg = false;
         private void SendReadLocatReg()
         {
             byte[] buf = new byte[8];
@@ -710,7 +628,6 @@ namespace _1000系列主机设置软件
                 tBSerNum.Text = string.Empty;
             }
         }
-        bool WriteSerNumReg = false;
 
         private void RecvWriteSerNum(byte[] data, int datalen)
         {
@@ -725,7 +642,6 @@ namespace _1000系列主机设置软件
             }
         }
 
-        bool ReadNetParaReg = false;
         private void SendReadNetParaReg()
         {
             byte[] buf = new byte[8];
@@ -780,7 +696,6 @@ namespace _1000系列主机设置软件
                 SendReadTimeReg();
             }
         }
-        bool ReadTimeReg = false;
         private void SendReadTimeReg()
         {
             byte[] buf = new byte[8];
@@ -853,7 +768,6 @@ namespace _1000系列主机设置软件
             WriteTimeReg = true;
         }
 
-        bool WriteTimeReg = false;
         private void RecvWriteTimeReg(byte[] data, int datalen)
         {
             // An acknowledgement echoing 7 bytes counts as success. The same length check in
