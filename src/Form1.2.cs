@@ -561,15 +561,13 @@ namespace _1000系列主机设置软件
                 fTesss1 /= 1000000;
                 fLon += fTesss1;
                 tBLon.Text = fLon.ToString("f6");
-                // Both hemisphere results are written into the same combo box, so when both bytes
-                // match, the longitude letter is the one left showing.
                 if (data[12] == 0x45)
                 {
-                    cBLatD.Text = "E";
+                    cBLonD.Text = "E";
                 }
                 if (data[12] == 0x57)
                 {
-                    cBLatD.Text = "W";
+                    cBLonD.Text = "W";
                 }
                 // The location button is enabled only after a complete location reply has been
                 // accepted.

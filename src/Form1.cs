@@ -553,13 +553,12 @@ namespace _1000系列主机设置软件
                     btnNetCon.Enabled = true;
                     btnNetBrk.Enabled = false;
                     Sock.Close();
-                    // Aborting the current thread ends this loop here, so the reset below does not
-                    // run on this thread after the abort is raised.
-                    myThread.Abort();
                     ReadSoftVerReg = false;
                     ReadSerNumReg = false;
                     tmr.Enabled = false;
                     Tab1ClearAllData();
+                    // Aborting the current thread ends this loop, so it comes after the reset.
+                    myThread.Abort();
                 }
 
             }

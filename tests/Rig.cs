@@ -105,6 +105,13 @@ namespace _1000系列主机设置软件.Tests
             return f;
         }
 
+        /// <summary>A network-settings block in the unit's order: server, local, GPRS1, gateway, subnet, DNS, MAC, GPRS2.</summary>
+        public static readonly byte[] Network = new byte[]
+        {
+            127, 0, 0, 1, 0x1F, 0x90, 127, 0, 0, 2, 0x01, 0xF6, 127, 0, 0, 3, 0x23, 0x29, 127, 0, 0, 254,
+            255, 255, 255, 0, 127, 0, 0, 53, 0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x5E, 127, 0, 0, 4, 0x23, 0x2A, 0, 0, 0, 0, 0, 0
+        };
+
         public static byte[] Reply(byte fn, params byte[] data)
         {
             return Seal(new byte[] { 1, fn, (byte)data.Length }.Concat(data).Concat(new byte[2]).ToArray());
