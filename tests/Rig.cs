@@ -100,8 +100,7 @@ namespace _1000系列主机设置软件.Tests
             Assert.True(f != null, "no frame " + fn.ToString("X2"));
             Frames.Remove(f);
             Assert.Equal(1, f[0]);
-            uint crc = Form1.GetCRC16(f, f.Length - 2);
-            Assert.Equal(new[] { (byte)(crc >> 8), (byte)crc }, f.Skip(f.Length - 2));
+            Assert.Equal(Seal((byte[])f.Clone()), f);
             return f;
         }
 
@@ -126,7 +125,7 @@ namespace _1000系列主机设置软件.Tests
             return r;
         }
 
-        /// <summary>Sends a reply as the unit and pumps until the form has taken it.</summary>
+        /// <summary>Sends a reply as the unit and pumps 300 ms for the form to take it.</summary>
         public void Answer(byte fn, params byte[] data)
         {
             Unit.Send(Reply(fn, data));

@@ -35,20 +35,20 @@ namespace _1000系列主机设置软件.Stubs
             address = byte.Parse(v["address"]);
             version = Text(v["version"], 10, (byte)' ');
             serial = Text(v["serial"], 16, 0);
-            location = Location(v["latitude"], v["longitude"]);
+            location = Degrees(v["latitude"]).Concat(Degrees(v["longitude"])).ToArray();
             network = new byte[48];
             int at = 0;
             foreach (string key in new[] { "server", "local", "gprs1" })
             {
                 at = Put(network, at, Ip(v[key + "_ip"]));
-                at = Put(network, at, Port(v[key + "_port"]));
+                at = Put(network, at, Word(int.Parse(v[key + "_port"])));
             }
             at = Put(network, at, Ip(v["gateway"]));
             at = Put(network, at, Ip(v["subnet"]));
             at = Put(network, at, Ip(v["dns"]));
             at = Put(network, at, v["mac"].Split(':').Select(h => Convert.ToByte(h, 16)).ToArray());
             at = Put(network, at, Ip(v["gprs2_ip"]));
-            Put(network, at, Port(v["gprs2_port"]));
+            Put(network, at, Word(int.Parse(v["gprs2_port"])));
 
             var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
             listener.Start();
@@ -149,7 +149,7 @@ namespace _1000系列主机设置软件.Stubs
             {
                 // A negative value is sent as 0xFFFF less its hundredths, the way the program decodes it.
                 int x = (int)Math.Round(Num(v[hundredths[i]]) * 100);
-                Put(s, i * 2, Port((x < 0 ? 0xFFFF + x : x).ToString()));
+                Put(s, i * 2, Word(x < 0 ? 0xFFFF + x : x));
             }
             for (int i = 0; i < 8; i++)
             {
@@ -200,8 +200,6 @@ namespace _1000系列主机设置软件.Stubs
             return new byte[] { (byte)Math.Floor(d), (byte)(m >> 16), (byte)(m >> 8), (byte)m, (byte)p[1][0] };
         }
 
-        static byte[] Location(string lat, string lon) { return Degrees(lat).Concat(Degrees(lon)).ToArray(); }
-
         static byte[] Text(string s, int size, byte pad)
         {
             byte[] b = Enumerable.Repeat(pad, size).ToArray();
@@ -212,7 +210,7 @@ namespace _1000系列主机设置软件.Stubs
 
         static byte[] Ip(string s) { return s.Split('.').Select(byte.Parse).ToArray(); }
 
-        static byte[] Port(string s) { int p = int.Parse(s); return new byte[] { (byte)(p >> 8), (byte)p }; }
+        static byte[] Word(int w) { return new byte[] { (byte)(w >> 8), (byte)w }; }
 
         static int Put(byte[] to, int at, byte[] b) { b.CopyTo(to, at); return at + b.Length; }
 
