@@ -536,7 +536,15 @@ namespace _1000系列主机设置软件
             {
                 // Each Receive result is handled as one whole frame; a frame split across two
                 // reads, or two frames in one read, will fail the CRC check and be dropped.
-                int len = Sock.Receive(RecvBuf, 0);//接受数据
+                int len = 0;
+                try
+                {
+                    len = Sock.Receive(RecvBuf, 0);//接受数据
+                }
+                catch (SocketException)
+                {
+                    // A reset or a dropped network ends the link the same way as a close.
+                }
                 if (len != 0)
                 {
                     // Parsing is marshalled to the UI thread, since the handlers update controls.
@@ -548,15 +556,18 @@ namespace _1000系列主机设置软件
                 }
                 else
                 {
-                    // A zero-length receive means the peer closed the connection.
-                    MessageBox.Show("服务端关闭");
+                    // A zero-length receive means the peer closed the connection. The form is
+                    // reset as btnNetBrk_Click does, and the poll timer stopped, before the dialog.
                     btnNetCon.Enabled = true;
                     btnNetBrk.Enabled = false;
                     Sock.Close();
+                    groupBox2.Enabled = true;
+                    Flag_CommMode = 0;
                     ReadSoftVerReg = false;
                     ReadSerNumReg = false;
                     tmr.Enabled = false;
                     Tab1ClearAllData();
+                    MessageBox.Show("服务端关闭");
                     // Aborting the current thread ends this loop, so it comes after the reset.
                     myThread.Abort();
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -29,23 +30,31 @@ namespace _1000系列主机设置软件.Tests
                 Assert.True(rig.Get<Button>("btnNetCon").Enabled);
                 Assert.False(rig.Get<Timer>("tmr").Enabled);
                 Assert.Equal("", rig.Text("tBTemp1"));
+                rig.Pump(300);
+                Assert.Empty(rig.Boxes);
             }
         }
 
         [Fact]
-        public void UnitClosingTheLinkResetsTheForm()
+        public void UnitClosingOrResettingTheLinkResetsTheForm()
         {
             using (var rig = new Rig())
             {
-                rig.Connect();
-                rig.Answer(0x07, new byte[80]);
-                rig.Unit.Close();
-                Assert.Equal("服务端关闭", rig.WaitBox());
-                rig.Pump(1000, () => !rig.Get<Timer>("tmr").Enabled);
-                Assert.True(rig.Get<Button>("btnNetCon").Enabled);
-                Assert.False(rig.Get<Button>("btnNetBrk").Enabled);
-                Assert.False(rig.Get<Timer>("tmr").Enabled);
-                Assert.Equal("", rig.Text("tBTemp1"));
+                foreach (bool reset in new[] { false, true })
+                {
+                    rig.Connect();
+                    rig.Answer(0x07, new byte[80]);
+                    if (reset) rig.Unit.LingerState = new LingerOption(true, 0);
+                    rig.Unit.Close();
+                    Assert.Equal("服务端关闭", rig.WaitBox());
+                    rig.Pump(1000, () => rig.Form.Enabled);
+                    Assert.True(rig.Get<Button>("btnNetCon").Enabled);
+                    Assert.False(rig.Get<Button>("btnNetBrk").Enabled);
+                    Assert.False(rig.Get<Timer>("tmr").Enabled);
+                    Assert.True(rig.Get<GroupBox>("groupBox2").Enabled);
+                    Assert.Equal(0, rig.Get<byte>("Flag_CommMode"));
+                    Assert.Equal("", rig.Text("tBTemp1"));
+                }
             }
         }
 

@@ -84,8 +84,11 @@ namespace _1000系列主机设置软件.Tests
 
         public void Connect()
         {
-            listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
+            if (listener == null)
+            {
+                listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+            }
             Text("tBIP", "127.0.0.1");
             Text("tBPort", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
             Click("btnNetCon_Click");
