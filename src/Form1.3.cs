@@ -489,7 +489,7 @@ namespace _1000系列主机设置软件
             cmd[22] = (byte)(crc16 >> 8);
             cmd[23] = (byte)(crc16 & 0xff);
             SendCmd(cmd, 24);
-            WriteDOReg = false;
+            WriteDOReg = true;
         }
         /// <summary>
         /// A reply echoing 16 ends a bulk change. Clearing both bulk flags here re-enables the
@@ -748,7 +748,8 @@ namespace _1000系列主机设置软件
         #region 继电器
         /// <summary>
         /// The flag must be set before the buttons are changed, or each CheckedChanged would send
-        /// its own frame. It is cleared only by a matching reply in RecvWriteDOReg.
+        /// its own frame. It is cleared by a matching reply in RecvWriteDOReg, or by tmr_Tick when
+        /// none comes within 50 ticks.
         /// </summary>
         private void btnAllC_Click(object sender, EventArgs e)
         {

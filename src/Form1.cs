@@ -937,12 +937,14 @@ namespace _1000系列主机设置软件
             if (WriteDOReg)
             {
                 WriteDORegCnt++;
-                // A DO write that gets no reply just clears its flag after 50 ticks, with no
-                // warning shown.
+                // A DO write that gets no reply clears its flag and the bulk flags after 50 ticks,
+                // with no warning shown.
                 if (WriteDORegCnt >= 50)
                 {
                     WriteDORegCnt = 0;
                     WriteDOReg = false;
+                    Flag_AllClose = false;
+                    Flag_AllOpen = false;
                 }
             }
             else

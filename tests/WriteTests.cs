@@ -126,6 +126,12 @@ namespace _1000系列主机设置软件.Tests
                 Assert.Equal(Enumerable.Repeat((byte)1, 8), rig.Expect(0x0C).Skip(6).Take(8));
                 rig.Pump(300);
                 Assert.DoesNotContain(rig.Frames, x => x[1] == 0x0C);
+
+                rig.Tick(50);
+                rig.Get<RadioButton>("rBtnO3").Checked = true;
+                rig.Expect(0x0C);
+                rig.Get<RadioButton>("rBtnC3").Checked = true;
+                Assert.Equal(Enumerable.Repeat((byte)1, 8), rig.Expect(0x0C).Skip(6).Take(8));
             }
         }
 
