@@ -11,12 +11,12 @@ namespace _1000系列主机设置软件
         private void btnSetNetPara_Click(object sender, EventArgs e)
         {
             // The periodic time read is paused so its traffic does not interleave with this write.
-            // It resumes only on a successful reply.
+            // It resumes on a reply, a timeout or a rejected field.
             ReadTimeReg = false;
 
             // Each failed check below overwrites err, so when several fields are bad only the last
             // one checked is reported. The checks run in this order: server, local, GPRS1, subnet,
-            // gateway, DNS, GPRS2. A zero err is the only path that builds and sends the frame.
+            // gateway, DNS, GPRS2, MAC. A zero err is the only path that builds and sends the frame.
             byte err = 0;
             string[] ipAd1 = tBServerIP.Text.Split('.');
             string[] ipAd2 = tBLocalIP.Text.Split('.');
@@ -29,82 +29,92 @@ namespace _1000系列主机设置软件
 
             if ((ipAd1 != null) && (ipAd1.Length == 4))
             {
-                // Convert.ToInt16 parses the octet text before the range test, so a value outside
-                // 0–255 that still fits in a short gets the range message.
-                if ((Convert.ToInt16(ipAd1[0]) < 0) || (Convert.ToInt16(ipAd1[0]) > 255)) err = 2;
-                if ((Convert.ToInt16(ipAd1[1]) < 0) || (Convert.ToInt16(ipAd1[1]) > 255)) err = 3;
-                if ((Convert.ToInt16(ipAd1[2]) < 0) || (Convert.ToInt16(ipAd1[2]) > 255)) err = 4;
-                if ((Convert.ToInt16(ipAd1[3]) < 0) || (Convert.ToInt16(ipAd1[3]) > 255)) err = 5;
+                // ToNumber gives -1 for an empty or non-numeric octet, so it gets the range
+                // message too.
+                if ((ToNumber(ipAd1[0]) < 0) || (ToNumber(ipAd1[0]) > 255)) err = 2;
+                if ((ToNumber(ipAd1[1]) < 0) || (ToNumber(ipAd1[1]) > 255)) err = 3;
+                if ((ToNumber(ipAd1[2]) < 0) || (ToNumber(ipAd1[2]) > 255)) err = 4;
+                if ((ToNumber(ipAd1[3]) < 0) || (ToNumber(ipAd1[3]) > 255)) err = 5;
             }
             else
                 err = 1;
-            // Port checks test only the empty text and the upper bound 65535. The message names
-            // the range 0–65535.
-            if ((tBServerPort.Text == string.Empty) || (Convert.ToInt32(tBServerPort.Text) > 65535)) err = 6;
+            // Port checks test the empty text and the range 0–65535 that the message names.
+            if ((tBServerPort.Text == string.Empty) || (ToNumber(tBServerPort.Text) < 0) || (ToNumber(tBServerPort.Text) > 65535)) err = 6;
 
             if ((ipAd2 != null) && (ipAd2.Length==4))
             {
-                if ((Convert.ToInt16(ipAd2[0]) < 0) || (Convert.ToInt16(ipAd2[0]) > 255)) err = 8;
-                if ((Convert.ToInt16(ipAd2[1]) < 0) || (Convert.ToInt16(ipAd2[1]) > 255)) err = 9;
-                if ((Convert.ToInt16(ipAd2[2]) < 0) || (Convert.ToInt16(ipAd2[2]) > 255)) err = 10;
-                if ((Convert.ToInt16(ipAd2[3]) < 0) || (Convert.ToInt16(ipAd2[3]) > 255)) err = 11;
+                if ((ToNumber(ipAd2[0]) < 0) || (ToNumber(ipAd2[0]) > 255)) err = 8;
+                if ((ToNumber(ipAd2[1]) < 0) || (ToNumber(ipAd2[1]) > 255)) err = 9;
+                if ((ToNumber(ipAd2[2]) < 0) || (ToNumber(ipAd2[2]) > 255)) err = 10;
+                if ((ToNumber(ipAd2[3]) < 0) || (ToNumber(ipAd2[3]) > 255)) err = 11;
             }
             else
                 err = 7;
-            if ((tBLocalPort.Text == string.Empty)||(Convert.ToInt32(tBLocalPort.Text)>65535)) err = 12;
+            if ((tBLocalPort.Text == string.Empty)||(ToNumber(tBLocalPort.Text)<0)||(ToNumber(tBLocalPort.Text)>65535)) err = 12;
 
             if ((ipAd4 != null) && (ipAd4.Length == 4))
             {
-                if ((Convert.ToInt16(ipAd4[0]) < 0) || (Convert.ToInt16(ipAd4[0]) > 255)) err = 14;
-                if ((Convert.ToInt16(ipAd4[1]) < 0) || (Convert.ToInt16(ipAd4[1]) > 255)) err = 15;
-                if ((Convert.ToInt16(ipAd4[2]) < 0) || (Convert.ToInt16(ipAd4[2]) > 255)) err = 16;
-                if ((Convert.ToInt16(ipAd4[3]) < 0) || (Convert.ToInt16(ipAd4[3]) > 255)) err = 17;
+                if ((ToNumber(ipAd4[0]) < 0) || (ToNumber(ipAd4[0]) > 255)) err = 14;
+                if ((ToNumber(ipAd4[1]) < 0) || (ToNumber(ipAd4[1]) > 255)) err = 15;
+                if ((ToNumber(ipAd4[2]) < 0) || (ToNumber(ipAd4[2]) > 255)) err = 16;
+                if ((ToNumber(ipAd4[3]) < 0) || (ToNumber(ipAd4[3]) > 255)) err = 17;
             }
             else
                 err = 13;
-            if ((tBGprs1Port.Text == string.Empty) || (Convert.ToInt32(tBGprs1Port.Text) > 65535)) err = 18;
+            if ((tBGprs1Port.Text == string.Empty) || (ToNumber(tBGprs1Port.Text) < 0) || (ToNumber(tBGprs1Port.Text) > 65535)) err = 18;
 
             if ((ipAd6 != null) && (ipAd6.Length == 4))
             {
-                if ((Convert.ToInt16(ipAd6[0]) < 0) || (Convert.ToInt16(ipAd6[0]) > 255)) err = 20;
-                if ((Convert.ToInt16(ipAd6[1]) < 0) || (Convert.ToInt16(ipAd6[1]) > 255)) err = 21;
-                if ((Convert.ToInt16(ipAd6[2]) < 0) || (Convert.ToInt16(ipAd6[2]) > 255)) err = 22;
-                if ((Convert.ToInt16(ipAd6[3]) < 0) || (Convert.ToInt16(ipAd6[3]) > 255)) err = 23;
+                if ((ToNumber(ipAd6[0]) < 0) || (ToNumber(ipAd6[0]) > 255)) err = 20;
+                if ((ToNumber(ipAd6[1]) < 0) || (ToNumber(ipAd6[1]) > 255)) err = 21;
+                if ((ToNumber(ipAd6[2]) < 0) || (ToNumber(ipAd6[2]) > 255)) err = 22;
+                if ((ToNumber(ipAd6[3]) < 0) || (ToNumber(ipAd6[3]) > 255)) err = 23;
             }
             else
                 err = 19;
 
             if ((ipAd7 != null) && (ipAd7.Length == 4))
             {
-                if ((Convert.ToInt16(ipAd7[0]) < 0) || (Convert.ToInt16(ipAd7[0]) > 255)) err = 25;
-                if ((Convert.ToInt16(ipAd7[1]) < 0) || (Convert.ToInt16(ipAd7[1]) > 255)) err = 26;
-                if ((Convert.ToInt16(ipAd7[2]) < 0) || (Convert.ToInt16(ipAd7[2]) > 255)) err = 27;
-                if ((Convert.ToInt16(ipAd7[3]) < 0) || (Convert.ToInt16(ipAd7[3]) > 255)) err = 28;
+                if ((ToNumber(ipAd7[0]) < 0) || (ToNumber(ipAd7[0]) > 255)) err = 25;
+                if ((ToNumber(ipAd7[1]) < 0) || (ToNumber(ipAd7[1]) > 255)) err = 26;
+                if ((ToNumber(ipAd7[2]) < 0) || (ToNumber(ipAd7[2]) > 255)) err = 27;
+                if ((ToNumber(ipAd7[3]) < 0) || (ToNumber(ipAd7[3]) > 255)) err = 28;
             }
             else
                 err = 24;
 
             if ((IPAd8 != null) && (IPAd8.Length == 4))
             {
-                if ((Convert.ToInt16(IPAd8[0]) < 0) || (Convert.ToInt16(IPAd8[0]) > 255)) err = 30;
-                if ((Convert.ToInt16(IPAd8[1]) < 0) || (Convert.ToInt16(IPAd8[1]) > 255)) err = 31;
-                if ((Convert.ToInt16(IPAd8[2]) < 0) || (Convert.ToInt16(IPAd8[2]) > 255)) err = 32;
-                if ((Convert.ToInt16(IPAd8[3]) < 0) || (Convert.ToInt16(IPAd8[3]) > 255)) err = 33;
+                if ((ToNumber(IPAd8[0]) < 0) || (ToNumber(IPAd8[0]) > 255)) err = 30;
+                if ((ToNumber(IPAd8[1]) < 0) || (ToNumber(IPAd8[1]) > 255)) err = 31;
+                if ((ToNumber(IPAd8[2]) < 0) || (ToNumber(IPAd8[2]) > 255)) err = 32;
+                if ((ToNumber(IPAd8[3]) < 0) || (ToNumber(IPAd8[3]) > 255)) err = 33;
             }
             else
                 err = 29;
 
             if ((ipAd5 != null) && (ipAd5.Length == 4))
             {
-                if ((Convert.ToInt16(ipAd5[0]) < 0) || (Convert.ToInt16(ipAd5[0]) > 255)) err = 35;
-                if ((Convert.ToInt16(ipAd5[1]) < 0) || (Convert.ToInt16(ipAd5[1]) > 255)) err = 36;
-                if ((Convert.ToInt16(ipAd5[2]) < 0) || (Convert.ToInt16(ipAd5[2]) > 255)) err = 37;
-                if ((Convert.ToInt16(ipAd5[3]) < 0) || (Convert.ToInt16(ipAd5[3]) > 255)) err = 38;
+                if ((ToNumber(ipAd5[0]) < 0) || (ToNumber(ipAd5[0]) > 255)) err = 35;
+                if ((ToNumber(ipAd5[1]) < 0) || (ToNumber(ipAd5[1]) > 255)) err = 36;
+                if ((ToNumber(ipAd5[2]) < 0) || (ToNumber(ipAd5[2]) > 255)) err = 37;
+                if ((ToNumber(ipAd5[3]) < 0) || (ToNumber(ipAd5[3]) > 255)) err = 38;
             }
             else
                 err = 34;
 
-            if ((tBGprs2Port.Text == string.Empty) || (Convert.ToInt32(tBGprs2Port.Text) > 65535)) err = 39;
+            if ((tBGprs2Port.Text == string.Empty) || (ToNumber(tBGprs2Port.Text) < 0) || (ToNumber(tBGprs2Port.Text) > 65535)) err = 39;
+
+            // The MAC must be six hex octets split by colons, as it is read back.
+            try
+            {
+                for (int i = 0; i < 6; i++) Convert.ToByte(Mac[i], 16);
+                if (Mac.Length != 6) err = 40;
+            }
+            catch
+            {
+                err = 40;
+            }
           
             if (err != 0)
             {
@@ -275,7 +285,13 @@ namespace _1000系列主机设置软件
                     case 39:
                         MessageBox.Show("GPRS2 端口超出范围！Error：（0-65535）");
                         break;
+
+                    case 40:
+                        MessageBox.Show("MAC 格式有误！");
+                        break;
                 }
+                // Nothing was sent, so the periodic time read resumes now.
+                ReadTimeReg = true;
             }
             else
             {
@@ -324,8 +340,7 @@ namespace _1000系列主机设置软件
                 cmd[33] = Convert.ToByte(IPAd8[1]);
                 cmd[34] = Convert.ToByte(IPAd8[2]);
                 cmd[35] = Convert.ToByte(IPAd8[3]);
-                // The MAC octets are parsed as hex from the colon-separated text. Unlike the IP
-                // fields, the MAC is not checked above.
+                // The MAC octets are parsed as hex from the colon-separated text checked above.
                 cmd[36] = Convert.ToByte(Mac[0], 16);
                 cmd[37] = Convert.ToByte(Mac[1], 16);
                 cmd[38] = Convert.ToByte(Mac[2], 16);
@@ -347,10 +362,20 @@ namespace _1000系列主机设置软件
                 cmd[54] = (byte)(crc16 >> 8);
                 cmd[55] = (byte)(crc16 & 0xff);
                 SendCmd(cmd, 56);
-                // The flag stays set until RecvWriteNetParaReg sees the matching reply.
+                // The flag stays set until RecvWriteNetParaReg sees the matching reply, and the
+                // button stays disabled until then or the timeout.
                 WriteNetParaReg = true;
-                btnSetNetPara.Enabled = true;
+                btnSetNetPara.Enabled = false;
             }
+        }
+        /// <summary>
+        /// The text as a whole number, or -1 when it is empty or not a number, so that the range
+        /// checks in btnSetNetPara_Click report it.
+        /// </summary>
+        static int ToNumber(string text)
+        {
+            int value;
+            return int.TryParse(text, out value) ? value : -1;
         }
         /// <summary>
         /// Handles the device's reply to the network-settings write. A reply counts as success only

@@ -52,10 +52,17 @@ namespace _1000系列主机设置软件.Tests
                     "127.0.0.254", "255.255.255.0", "127.0.0.53", "00:1A:2B:3C:4D:5E", "127.0.0.4", "9002" };
                 for (int i = 0; i < boxes.Length; i++) rig.Text(boxes[i], good[i]);
 
-                rig.Text("tBServerIP", "127.0.0.300");
-                rig.Click("btnSetNetPara_Click");
-                Assert.Equal("平台IP第4位地址超出范围！Error：（0-255）", rig.WaitBox());
+                foreach (string wrong in new[] { "127.0.0.300", "127.0.0." })
+                {
+                    rig.Text("tBServerIP", wrong);
+                    rig.Click("btnSetNetPara_Click");
+                    Assert.Equal("平台IP第4位地址超出范围！Error：（0-255）", rig.WaitBox());
+                }
                 rig.Text("tBServerIP", "127.0.0.1");
+                rig.Text("tBMac", "00-1A-2B-3C-4D-5E");
+                rig.Click("btnSetNetPara_Click");
+                Assert.Equal("MAC 格式有误！", rig.WaitBox());
+                rig.Text("tBMac", "00:1A:2B:3C:4D:5E");
                 rig.Text("tBSubnet", "255.255.0");
                 rig.Click("btnSetNetPara_Click");
                 Assert.Equal("子网掩码格式有误！", rig.WaitBox());
