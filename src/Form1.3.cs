@@ -880,8 +880,8 @@ namespace _1000系列主机设置软件
         }
 
         /// <summary>
-        /// Latitude and longitude are split at the dot into a whole part and a fraction part. The
-        /// whole part goes in one byte. The fraction part goes in three bytes, high byte first. For
+        /// Latitude and longitude are split at the dot into a whole part and a fraction part, which
+        /// is 0 when there is no dot. The whole part goes in one byte. The fraction part goes in three bytes, high byte first. For
         /// example, a fraction of 123456 gives 123456/65536 = 1, (57920)/256 = 226, and the low
         /// byte 64. Values above 16777215 do not fit in three bytes.
         /// </summary>
@@ -892,10 +892,22 @@ namespace _1000系列主机设置软件
             byte[] cmd = new byte[18];
             string[] Lat = tBLat.Text.Split('.');
             string[] Lon = tBLon.Text.Split('.');
-            byte l = Convert.ToByte(Lat[0]);
-            byte n = Convert.ToByte(Lon[0]);
-            int d = Convert.ToInt32(Lat[1]);
-            int f = Convert.ToInt32(Lon[1]);
+            byte l, n;
+            int d, f;
+            try
+            {
+                l = Convert.ToByte(Lat[0]);
+                n = Convert.ToByte(Lon[0]);
+                // A whole number of degrees has no fraction part.
+                d = Lat.Length > 1 ? Convert.ToInt32(Lat[1]) : 0;
+                f = Lon.Length > 1 ? Convert.ToInt32(Lon[1]) : 0;
+            }
+            catch
+            {
+                MessageBox.Show("位置信息格式有误！");
+                ReadTimeReg = true;
+                return;
+            }
             cmd[0] = DeviceAddr;
             cmd[1] = 0x12;
             cmd[2] = (byte)(0 >> 8);

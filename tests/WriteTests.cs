@@ -102,6 +102,14 @@ namespace _1000系列主机设置软件.Tests
             {
                 rig.Connect();
                 byte[] south_west = { 31, 0x03, 0x84, 0x10, 0x53, 121, 0x07, 0x3A, 0x65, 0x57 };
+                rig.Text("tBLon", "121.473701");
+                rig.Text("tBLat", "");
+                rig.Click("btnSetLocat_Click");
+                Assert.Equal("位置信息格式有误！", rig.WaitBox());
+                rig.Text("tBLat", "31");
+                rig.Click("btnSetLocat_Click");
+                Assert.Equal(new byte[] { 31, 0, 0, 0 }, rig.Expect(0x12).Skip(6).Take(4));
+
                 rig.Text("tBLat", "31.230416");
                 rig.Get<ComboBox>("cBLatD").SelectedIndex = 1;
                 rig.Text("tBLon", "121.473701");
