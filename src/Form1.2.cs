@@ -582,13 +582,13 @@ namespace _1000系列主机设置软件
         private void btnSetSerNum_Click(object sender, EventArgs e)
         {
             // Time reading is suspended while the write is pending. It is turned back on when the
-            // write is acknowledged.
+            // write is acknowledged or times out, or the text is rejected.
             ReadTimeReg = false;
             byte[] buf = new byte[24];
             byte[] bSerNum = new byte[10];
-            // Empty text and text longer than 10 characters are rejected before anything is sent.
-            // The box is then cleared.
-            if ((tBSerNum.Text.Length > 0) && tBSerNum.Text.Length <= 10)
+            // Empty text and text longer than the 10-byte slot are rejected before anything is
+            // sent. The box is then cleared.
+            if ((tBSerNum.Text.Length > 0) && System.Text.Encoding.Default.GetByteCount(tBSerNum.Text) <= 10)
             {
                 bSerNum = System.Text.Encoding.Default.GetBytes(tBSerNum.Text);
                 buf[0] = DeviceAddr;
@@ -624,6 +624,7 @@ namespace _1000系列主机设置软件
             {
                 MessageBox.Show("序列号长度有误！Error:（0-10）");
                 tBSerNum.Text = string.Empty;
+                ReadTimeReg = true;
             }
         }
 

@@ -14,7 +14,7 @@ namespace _1000系列主机设置软件.Tests
             using (var rig = new Rig())
             {
                 rig.Connect();
-                foreach (string wrong in new[] { "", "12345678901" })
+                foreach (string wrong in new[] { "", "12345678901", "一二三四五六" })
                 {
                     rig.Text("tBSerNum", wrong);
                     rig.Click("btnSetSerNum_Click");
