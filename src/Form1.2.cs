@@ -30,11 +30,11 @@ namespace _1000系列主机设置软件
             {
                 //自建传感器/Pt1000，温度
                 iTemp = data[3] * 256 + data[4];
-                // Bit 15 marks a negative value. The magnitude is taken as 0xFFFF minus the raw
-                // value, so 0xFF38 (65336) gives 199 and is shown as "-1.99".
+                // Bit 15 marks a negative value in two's complement. The magnitude is 0x10000
+                // minus the raw value, so 0xFF38 (65336) gives 200 and is shown as "-2.00".
                 if ((iTemp & 0x8000) == 0x8000)
                 {
-                    fTemp = (float)((0xffff - iTemp) / 100.0);
+                    fTemp = (float)((0x10000 - iTemp) / 100.0);
                     // The sign is added as text because fTemp holds only the magnitude.
                     tBTemp1.Text = "-" + fTemp.ToString("f2");
                 }
@@ -47,7 +47,7 @@ namespace _1000系列主机设置软件
                 iHumi = data[5] * 256 + data[6];
                 if ((iHumi & 0x8000) == 0x8000)
                 {
-                    fHumi = (float)((0xffff - iHumi) / 100.0);
+                    fHumi = (float)((0x10000 - iHumi) / 100.0);
                     tBHumi1.Text = "-" + fHumi.ToString("f2");
                 }
                 else
@@ -59,7 +59,7 @@ namespace _1000系列主机设置软件
                 iTemp = data[7] * 256 + data[8];
                 if ((iTemp & 0x8000) == 0x8000)
                 {
-                    fTemp = (float)((0xffff - iTemp) / 100.0);
+                    fTemp = (float)((0x10000 - iTemp) / 100.0);
                     tBTemp2.Text = "-" + fTemp.ToString("f2");
                 }
                 else
@@ -71,7 +71,7 @@ namespace _1000系列主机设置软件
                 iHumi = data[9] * 256 + data[10];
                 if ((iHumi & 0x8000) == 0x8000)
                 {
-                    fHumi = (float)((0xffff - iHumi) / 100.0);
+                    fHumi = (float)((0x10000 - iHumi) / 100.0);
                     tBHumi2.Text = "-" + fHumi.ToString("f2");
                 }
                 else
@@ -83,7 +83,7 @@ namespace _1000系列主机设置软件
                 iTemp = data[11] * 256 + data[12];
                 if ((iTemp & 0x8000) == 0x8000)
                 {
-                    fTemp = (float)((0xffff - iTemp) / 100.0);
+                    fTemp = (float)((0x10000 - iTemp) / 100.0);
                     tBTemp3.Text = "-" + fTemp.ToString("f2");
                 }
                 else
@@ -95,7 +95,7 @@ namespace _1000系列主机设置软件
                 iHumi = data[13] * 256 + data[14];
                 if ((iHumi & 0x8000) == 0x8000)
                 {
-                    fHumi = (float)((0xffff - iHumi) / 100.0);
+                    fHumi = (float)((0x10000 - iHumi) / 100.0);
                     tBHumi3.Text = "-" + fHumi.ToString("f2");
                 }
                 else
@@ -748,16 +748,16 @@ namespace _1000系列主机设置软件
             buf[3] = 0x00;
             buf[4] = 0;
             buf[5] = 7;
-            // The PC's local time is sent, with the year split into a high byte (year / 256) and a
-            // low byte (year % 256).
-            buf[6] = (byte)(DateTime.Now.Year / 256);
-            buf[7] = (byte)(DateTime.Now.Year % 256);
-            buf[8] = (byte)(DateTime.Now.Month);
-            buf[9] = (byte)(DateTime.Now.Day);
-            buf[10] = (byte)(DateTime.Now.Hour);
-            buf[11] = (byte)(DateTime.Now.Minute);
-            // The second field is sent as the current second plus one.
-            buf[12] = (byte)(DateTime.Now.Second+1);
+            // The PC's local time one second ahead is sent, with the year split into a high byte
+            // (year / 256) and a low byte (year % 256).
+            DateTime now = DateTime.Now.AddSeconds(1);
+            buf[6] = (byte)(now.Year / 256);
+            buf[7] = (byte)(now.Year % 256);
+            buf[8] = (byte)(now.Month);
+            buf[9] = (byte)(now.Day);
+            buf[10] = (byte)(now.Hour);
+            buf[11] = (byte)(now.Minute);
+            buf[12] = (byte)(now.Second);
             // The CRC covers the 6-byte header and the 7 time bytes. The frame is 15 bytes in
             // total.
             UInt32 Reg = GetCRC16(buf, 13);

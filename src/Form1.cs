@@ -334,6 +334,7 @@ namespace _1000系列主机设置软件
         int Tmr1_SerRecvCnt = 0;
         byte[] RecvBuf = new byte[1024];   //串口接收缓冲区
         int RecvBufSize = 0;               //串口已接收字节数
+        readonly object RecvLock = new object();   //RecvBuf与RecvBufSize的锁
 
 
         /// <summary>
@@ -498,6 +499,7 @@ namespace _1000系列主机设置软件
                 }
                 catch
                 {
+                    Sock.Close();
                     MessageBox.Show("连接失败！");
                 }
             }
@@ -596,8 +598,8 @@ namespace _1000系列主机设置软件
 
                     Flag_CommMode = CommModeSer;
 
-                    // The handler is attached on every connect and never detached on disconnect,
-                    // so each reconnect adds another subscription.
+                    // The handler is detached first, so a reconnect leaves one subscription.
+                    serialPort1.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(SerialPortDataReceived);
                     serialPort1.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(SerialPortDataReceived);
 
 
@@ -766,10 +768,11 @@ namespace _1000系列主机设置软件
         /// <summary>
         /// Appends whatever has arrived to RecvBuf at RecvBufSize and resets the silence counter.
         /// This runs on the serial port's thread while tmr_Tick reads and resets the same buffer on
-        /// the UI thread.
+        /// the UI thread, so both hold RecvLock.
         /// </summary>
         private void SerialPortDataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
+            lock (RecvLock)
             if (serialPort1.IsOpen)
             {
                 int rbyte = serialPort1.BytesToRead;
@@ -792,6 +795,7 @@ namespace _1000系列主机设置软件
             if (Tmr1_SerRecvCnt >= 5)
             {
                 Tmr1_SerRecvCnt = 0;
+                lock (RecvLock)
                 if (RecvBufSize > 2)
                 {
                     if (RecvBuf[0] == this.DeviceAddr)

@@ -15,7 +15,7 @@ namespace _1000系列主机设置软件.Tests
             {
                 rig.Connect();
                 byte[] s = new byte[80];
-                new byte[] { 0x09, 0x29, 0x16, 0x26, 0xFD, 0xF7, 0x17, 0xD4, 0x07, 0x08, 0x11, 0xC6 }.CopyTo(s, 0);
+                new byte[] { 0x09, 0x29, 0x16, 0x26, 0xFD, 0xF8, 0x17, 0xD4, 0x07, 0x08, 0x11, 0xC6 }.CopyTo(s, 0);
                 s[12] = 1;                                          // DI1
                 s[30] = 1;                                          // DO3
                 new byte[] { 1, 2, 1, 1, 126, 1 }.CopyTo(s, 44);    // power, network, buzzer, water, battery, key

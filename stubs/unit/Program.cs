@@ -147,9 +147,9 @@ namespace _1000系列主机设置软件.Stubs
             string[] hundredths = { "temp1", "humi1", "temp2", "humi2", "temp3", "humi3" };
             for (int i = 0; i < 6; i++)
             {
-                // A negative value is sent as 0xFFFF less its hundredths, the way the program decodes it.
+                // A negative value is sent in two's complement, the way the program decodes it.
                 int x = (int)Math.Round(Num(v[hundredths[i]]) * 100);
-                Put(s, i * 2, Word(x < 0 ? 0xFFFF + x : x));
+                Put(s, i * 2, Word(x));
             }
             for (int i = 0; i < 8; i++)
             {
