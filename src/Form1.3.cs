@@ -301,7 +301,7 @@ namespace _1000系列主机设置软件
                 // GPRS1 IP and port, gateway, subnet, DNS, MAC, GPRS2 IP and port, then six zero
                 // bytes. The gateway comes before the subnet here, unlike the order of the checks
                 // above.
-                byte[] cmd = new byte[58];
+                byte[] cmd = new byte[56];
                 cmd[0] = DeviceAddr;
                 cmd[1] = 0x06;
                 cmd[2] = (byte)(0 >> 8);

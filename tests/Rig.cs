@@ -67,14 +67,16 @@ namespace _1000系列主机设置软件.Tests
                 {
                     byte[] buf = new byte[Unit.Available];
                     int len = Unit.Receive(buf);
-                    // Cut as the unit does: reads are 8 bytes, writes 6 + N + 2; a tail is dropped.
-                    for (int at = 0; len - at >= 8; )
+                    // Cut as the unit does: reads are 8 bytes, writes 6 + N + 2; a tail is kept whole.
+                    int at = 0;
+                    while (len - at >= 8)
                     {
                         int size = (buf[at + 1] & 1) == 1 ? 8 : 8 + buf[at + 4] * 256 + buf[at + 5];
                         if (len - at < size) break;
                         Frames.Add(buf.Skip(at).Take(size).ToArray());
                         at += size;
                     }
+                    if (at < len) Frames.Add(buf.Skip(at).Take(len - at).ToArray());
                 }
                 lock (Boxes) if (done != null && done()) return true;
                 Thread.Sleep(5);

@@ -73,6 +73,7 @@ namespace _1000系列主机设置软件.Tests
                 rig.Click("btnSetNetPara_Click");
                 byte[] f = rig.Expect(0x06);
                 Assert.Equal(56, f.Length);
+                Assert.DoesNotContain(rig.Frames, x => x.Length < 8);
                 Assert.Equal(Rig.Network, f.Skip(6).Take(48));
                 rig.Answer(0x06, Rig.Network);
                 Assert.Equal("设置成功！", rig.WaitBox());
