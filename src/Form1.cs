@@ -280,7 +280,7 @@ namespace _1000系列主机设置软件
 
 
         Thread myThread = null;
-        delegate void PrintRecvMssgDelegate(byte[] info, int infolen);
+        delegate void CheckRecvMssgDelegate(byte[] info, int infolen);
 
         /// <summary>
         /// 0 means no link is open; SendCmd silently drops commands in that state.
@@ -550,7 +550,7 @@ namespace _1000系列主机设置软件
                 if (len != 0)
                 {
                     // Parsing is marshalled to the UI thread, since the handlers update controls.
-                    this.Invoke(new PrintRecvMssgDelegate(PrintRecvMssg), new object[] { RecvBuf, len });
+                    this.Invoke(new CheckRecvMssgDelegate(CheckRecvMssg), new object[] { RecvBuf, len });
                     // A fresh buffer is used so the array just handed to the UI thread is not
                     // overwritten by the next receive.
                     RecvBuf = new byte[1024];
@@ -697,7 +697,7 @@ namespace _1000系列主机设置软件
        
             
         }
-        void RecvDataProecss(byte[] data,int datalen)   //解析终端响应
+        void RecvDataProcess(byte[] data,int datalen)   //解析终端响应
         {
             // Byte 1 of a reply echoes the command code the request was sent with; unknown codes
             // are ignored.
@@ -745,7 +745,7 @@ namespace _1000系列主机设置软件
         /// its trailing high/low CRC matches the CRC of everything before it. Anything else is
         /// dropped with no message.
         /// </summary>
-        private void PrintRecvMssg(byte[] info, int infolen)         //处理接收到的终端数据
+        private void CheckRecvMssg(byte[] info, int infolen)         //处理接收到的终端数据
         {
             byte crchi = 0;
             byte crclo = 0;
@@ -759,7 +759,7 @@ namespace _1000系列主机设置软件
 
                     if (crchi == info[infolen - 2] && crclo == info[infolen - 1])
                     {
-                        RecvDataProecss(info,infolen);
+                        RecvDataProcess(info,infolen);
                     }
                 }
             }
@@ -806,7 +806,7 @@ namespace _1000系列主机设置软件
 
                         if (crchi == RecvBuf[RecvBufSize - 2] && crclo == RecvBuf[RecvBufSize - 1])
                         {
-                            RecvDataProecss(RecvBuf,RecvBufSize);
+                            RecvDataProcess(RecvBuf,RecvBufSize);
                         }
 
                     }

@@ -17,16 +17,16 @@ namespace _1000系列主机设置软件.Tests
             using (var rig = new Rig())
             {
                 byte[] good = Rig.Reply(0x01, Encoding.ASCII.GetBytes("V1.0.0-A10"));
-                rig.Call("PrintRecvMssg", good, good.Length);
+                rig.Call("CheckRecvMssg", good, good.Length);
                 Assert.Equal("V1.0.0-A10", rig.Text("tBSoftVer"));
 
                 byte[] badCrc = Rig.Reply(0x01, Encoding.ASCII.GetBytes("V2.0.0-B20"));
                 badCrc[badCrc.Length - 1] ^= 0xFF;
-                rig.Call("PrintRecvMssg", badCrc, badCrc.Length);
+                rig.Call("CheckRecvMssg", badCrc, badCrc.Length);
                 byte[] badAddr = Rig.Reply(0x01, Encoding.ASCII.GetBytes("V2.0.0-B20"));
                 badAddr[0] = 2;
                 Rig.Seal(badAddr);
-                rig.Call("PrintRecvMssg", badAddr, badAddr.Length);
+                rig.Call("CheckRecvMssg", badAddr, badAddr.Length);
                 Assert.Equal("V1.0.0-A10", rig.Text("tBSoftVer"));
             }
         }
