@@ -465,16 +465,14 @@ namespace _1000系列主机设置软件
             if(data[2]==10)
             {
                 ReadSoftVerReg = false;
-                byte[] bTest = new byte[10];
+                byte[] bSoftVer = new byte[10];
                 for(int i=0;i<10;i++)
                 {
-                    bTest[i] = data[3 + i];
+                    bSoftVer[i] = data[3 + i];
                 }
-                string strResult = string.Empty;
                 // The 10 version bytes are decoded with the system default code page, so any
                 // padding bytes the unit sends stay in the text.
-                strResult = System.Text.Encoding.Default.GetString(bTest);
-                tBSoftVer.Text = strResult;
+                tBSoftVer.Text = System.Text.Encoding.Default.GetString(bSoftVer);
                 // Reading is chained: version, then serial number, then location, then network
                 // settings, then clock. Each step starts only after the previous reply is
                 // accepted, so one rejected reply stops the rest of the chain.
@@ -509,9 +507,7 @@ namespace _1000系列主机设置软件
                 {
                     bSerNum[i] = data[3 + i];
                 }
-                string strResult = string.Empty;
-                strResult = System.Text.Encoding.Default.GetString(bSerNum);
-                tBSerNum.Text = strResult;
+                tBSerNum.Text = System.Text.Encoding.Default.GetString(bSerNum);
                 // The set button is enabled only after the current serial number has been read
                 // back.
                 btnSetSerNum.Enabled = true;
@@ -540,13 +536,13 @@ namespace _1000系列主机设置软件
             // longitude degree, 24-bit millionths, hemisphere.
             if (data[2] == 0x0A)//10 bytes;
             {
-                double fLoc = data[3];
+                double fLat = data[3];
                 double fLon = data[8];
                 // For example, 0x06 0x1A 0x80 is 400000, which adds 0.400000 to the degree byte.
-                double fTesss = data[4] * 65536 + data[5] * 256 + data[6];
-                fTesss /= 1000000;
-                fLoc += fTesss;
-                tBLat.Text = fLoc.ToString("f6");
+                double df_Lat = data[4] * 65536 + data[5] * 256 + data[6];
+                df_Lat /= 1000000;
+                fLat += df_Lat;
+                tBLat.Text = fLat.ToString("f6");
                 // The hemisphere bytes are compared with the ASCII codes for 'N' and 'S', and
                 // below for 'E' and 'W'.
                 if(data[7] == 0x4E)
@@ -557,9 +553,9 @@ namespace _1000系列主机设置软件
                 {
                     cBLatD.Text = "S";
                 }
-                double fTesss1 = data[9] * 65536 + data[10] * 256 + data[11];
-                fTesss1 /= 1000000;
-                fLon += fTesss1;
+                double df_Lon = data[9] * 65536 + data[10] * 256 + data[11];
+                df_Lon /= 1000000;
+                fLon += df_Lon;
                 tBLon.Text = fLon.ToString("f6");
                 if (data[12] == 0x45)
                 {
@@ -585,7 +581,7 @@ namespace _1000系列主机设置软件
             // write is acknowledged or times out, or the text is rejected.
             ReadTimeReg = false;
             byte[] buf = new byte[24];
-            byte[] bSerNum = new byte[10];
+            byte[] bSerNum;
             // Empty text and text longer than the 10-byte slot are rejected before anything is
             // sent. The box is then cleared.
             if ((tBSerNum.Text.Length > 0) && System.Text.Encoding.Default.GetByteCount(tBSerNum.Text) <= 10)
@@ -717,10 +713,9 @@ namespace _1000系列主机设置软件
         {
             if (data[2] == 7)//7 bytes;
             {
-                string strResult = "";
                 // For example, the year bytes 0x07 0xD0 give 2000. Every other field is padded to
                 // two digits.
-                strResult = (data[3] * 256 + data[4]).ToString();
+                string strResult = (data[3] * 256 + data[4]).ToString();
                 strResult += "/";
                 strResult += data[5].ToString("D2");
                 strResult += "/";
