@@ -452,9 +452,9 @@ namespace _1000系列主机设置软件
             buf[5] = 10;
             // The CRC covers the first six bytes and is sent high byte first. The write commands
             // use the same order.
-            UInt32 Reg = GetCRC16(buf, 6);
-            buf[6] = (byte)(Reg >> 8);
-            buf[7] = (byte)(Reg & 0xff);
+            uint crc16 = GetCRC16(buf, 6);
+            buf[6] = (byte)(crc16 >> 8);
+            buf[7] = (byte)(crc16 & 0xff);
             SendCmd(buf, 8);
             ReadSoftVerReg = true;
         }
@@ -489,9 +489,9 @@ namespace _1000系列主机设置软件
             buf[4] = 0;
             // This requests 0x10 (16) bytes, but only the first 10 bytes of the reply are shown.
             buf[5] = 0x10;
-            UInt32 Reg = GetCRC16(buf, 6);
-            buf[6] = (byte)(Reg >> 8);
-            buf[7] = (byte)(Reg & 0xff);
+            uint crc16 = GetCRC16(buf, 6);
+            buf[6] = (byte)(crc16 >> 8);
+            buf[7] = (byte)(crc16 & 0xff);
             SendCmd(buf, 8);
             ReadSerNumReg = true;
         }
@@ -523,9 +523,9 @@ namespace _1000系列主机设置软件
             buf[3] = 0x00;
             buf[4] = 0;
             buf[5] = 0x0A;
-            UInt32 Reg = GetCRC16(buf, 6);
-            buf[6] = (byte)(Reg >> 8);
-            buf[7] = (byte)(Reg & 0xff);
+            uint crc16 = GetCRC16(buf, 6);
+            buf[6] = (byte)(crc16 >> 8);
+            buf[7] = (byte)(crc16 & 0xff);
             SendCmd(buf, 8);
             ReadLocatReg = true;
         }
@@ -607,9 +607,9 @@ namespace _1000系列主机设置软件
                 buf[21] = 0x00;
 
                 // The CRC covers the 22 bytes before it, including the zero padding.
-                UInt32 Reg = GetCRC16(buf, 22);
-                buf[22] = (byte)(Reg >> 8);
-                buf[23] = (byte)(Reg & 0xff);
+                uint crc16 = GetCRC16(buf, 22);
+                buf[22] = (byte)(crc16 >> 8);
+                buf[23] = (byte)(crc16 & 0xff);
                 SendCmd(buf, 24);
                 WriteSerNumReg = true;
                 // The button stays disabled until the acknowledgement arrives, which blocks a
@@ -647,9 +647,9 @@ namespace _1000系列主机设置软件
             buf[4] = 0;
             // The network block is 48 bytes long.
             buf[5] = 48;
-            UInt32 Reg = GetCRC16(buf, 6);
-            buf[6] = (byte)(Reg >> 8);
-            buf[7] = (byte)(Reg & 0xff);
+            uint crc16 = GetCRC16(buf, 6);
+            buf[6] = (byte)(crc16 >> 8);
+            buf[7] = (byte)(crc16 & 0xff);
             SendCmd(buf, 8);
             ReadNetParaReg = true;
         }
@@ -702,9 +702,9 @@ namespace _1000系列主机设置软件
             // The clock payload is 7 bytes: a big-endian year, then month, day, hour, minute and
             // second.
             buf[5] = 7;
-            UInt32 Reg = GetCRC16(buf, 6);
-            buf[6] = (byte)(Reg >> 8);
-            buf[7] = (byte)(Reg & 0xff);
+            uint crc16 = GetCRC16(buf, 6);
+            buf[6] = (byte)(crc16 >> 8);
+            buf[7] = (byte)(crc16 & 0xff);
             SendCmd(buf, 8);
             ReadTimeReg = true;
         }
@@ -755,9 +755,9 @@ namespace _1000系列主机设置软件
             buf[12] = (byte)(now.Second);
             // The CRC covers the 6-byte header and the 7 time bytes. The frame is 15 bytes in
             // total.
-            UInt32 Reg = GetCRC16(buf, 13);
-            buf[13] = (byte)(Reg >> 8);
-            buf[14] = (byte)(Reg & 0xff);
+            uint crc16 = GetCRC16(buf, 13);
+            buf[13] = (byte)(crc16 >> 8);
+            buf[14] = (byte)(crc16 & 0xff);
             SendCmd(buf, 15);
             WriteTimeReg = true;
         }
