@@ -892,15 +892,15 @@ namespace _1000系列主机设置软件
             byte[] cmd = new byte[18];
             string[] Lat = tBLat.Text.Split('.');
             string[] Lon = tBLon.Text.Split('.');
-            byte l, n;
-            int d, f;
+            byte bLatDeg, bLonDeg;
+            int iLatFrac, iLonFrac;
             try
             {
-                l = Convert.ToByte(Lat[0]);
-                n = Convert.ToByte(Lon[0]);
+                bLatDeg = Convert.ToByte(Lat[0]);
+                bLonDeg = Convert.ToByte(Lon[0]);
                 // A whole number of degrees has no fraction part.
-                d = Lat.Length > 1 ? Convert.ToInt32(Lat[1]) : 0;
-                f = Lon.Length > 1 ? Convert.ToInt32(Lon[1]) : 0;
+                iLatFrac = Lat.Length > 1 ? Convert.ToInt32(Lat[1]) : 0;
+                iLonFrac = Lon.Length > 1 ? Convert.ToInt32(Lon[1]) : 0;
             }
             catch
             {
@@ -914,20 +914,20 @@ namespace _1000系列主机设置软件
             cmd[3] = (byte)(0 & 0xff);
             cmd[4] = (byte)(10 >> 8);
             cmd[5] = (byte)(10 & 0xff);
-            cmd[6] = l;
-            cmd[7] = (byte)(d / 65536);
-            cmd[8] = (byte)((d % 65536) / 256);
-            // The cast to byte keeps only the low 8 bits of d % 65536, which gives the lowest
-            // byte.
-            cmd[9] = (byte)(d % 65536);
+            cmd[6] = bLatDeg;
+            cmd[7] = (byte)(iLatFrac / 65536);
+            cmd[8] = (byte)((iLatFrac % 65536) / 256);
+            // The cast to byte keeps only the low 8 bits of iLatFrac % 65536, which gives the
+            // lowest byte.
+            cmd[9] = (byte)(iLatFrac % 65536);
             // The hemisphere byte is the ASCII letter N or S. Any other text leaves it at 0. The
             // same applies to E and W below.
             if (cBLatD.Text == "N") cmd[10] = 0x4e;
             if (cBLatD.Text == "S") cmd[10] = 0x53;
-            cmd[11] = n;
-            cmd[12] = (byte)(f / 65536);
-            cmd[13] = (byte)((f % 65536) / 256);
-            cmd[14] = (byte)(f % 65536);
+            cmd[11] = bLonDeg;
+            cmd[12] = (byte)(iLonFrac / 65536);
+            cmd[13] = (byte)((iLonFrac % 65536) / 256);
+            cmd[14] = (byte)(iLonFrac % 65536);
             if (cBLonD.Text == "E") cmd[15] = 0x45;
             if (cBLonD.Text == "W") cmd[15] = 0x57;
             // The CRC covers bytes 0–15 and fills bytes 16–17, high byte first.
