@@ -348,7 +348,7 @@ namespace _1000系列主机设置软件
                     tBWatSta.ForeColor = System.Drawing.Color.Red;
                 }
                 //电池电量
-                fVol = (float)((float)data[51] / 10);
+                fVol = (float)data[51] / 10;
                 tBLitSta.Text = fVol.ToString("f2");
                 //按键状态
                 if (data[52] == 0)
@@ -408,7 +408,7 @@ namespace _1000系列主机设置软件
                 // 116.400000.
                 fLon = data[67];
                 int i_Lon = data[68] * 65536 + data[69] * 256 + data[70];
-                double df_Lon = (double)(i_Lon / 1000000.0);
+                double df_Lon = i_Lon / 1000000.0;
                 fLon += df_Lon;
                 // The hemisphere byte is compared with the ASCII codes for 'E' and 'W'. Any other
                 // value leaves the longitude box unchanged.
@@ -423,7 +423,7 @@ namespace _1000系列主机设置软件
                 // Latitude uses the same degree and millionths layout as longitude.
                 fLat = data[72];
                 int i_lat = data[73] * 65536 + data[74] * 256 + data[75];
-                double df_Lat = (double)(i_lat / 1000000.0);
+                double df_Lat = i_lat / 1000000.0;
                 fLat += df_Lat;
                 // The hemisphere byte is compared with the ASCII codes for 'N' and 'S'. Any other
                 // value leaves the latitude box unchanged.
